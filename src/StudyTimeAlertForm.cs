@@ -64,7 +64,7 @@ namespace OrbitaBell
             base.OnPaint(e);
             string[] lines = {
                 "Сейчас учебное время",
-                "Игра " + _processName + " будет закрыта через " + Math.Max(_secondsLeft, 0) + " сек.",
+                "Игра " + _processName + " будет закрыта через " + _secondsLeft + " сек.",
                 "Задания ждут в Орбите: " + _serverUrl
             };
             float[] sizes = { 44f, 28f, 20f };
